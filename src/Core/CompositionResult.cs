@@ -1,0 +1,17 @@
+namespace ZunKey.Core
+{
+    public class CompositionResult
+    {
+        /// <summary>
+        /// One shared instance; init-only properties keep it from being changed after creation.
+        /// </summary>
+        public static readonly CompositionResult PassThrough = new CompositionResult { ShouldReplace = false };
+
+        private readonly bool suppressOriginalKey;
+
+        public bool ShouldReplace { get; init; }
+        public int BackspaceCount { get; init; }
+        public string ReplacementText { get; init; } = string.Empty;
+        public bool SuppressOriginalKey { init { suppressOriginalKey = value; } }
+    }
+}
