@@ -105,7 +105,7 @@ public class VietnameseComposer
             return new CompositionResult { ShouldReplace = true, SuppressOriginalKey = true };
         }
 
-        if (_method == InputMethod.None)
+        if (_method == InputMethod.Off)
         {
             _rawBuffer.Append(ch);
             _composedBuffer.Append(ch);

@@ -128,7 +128,7 @@ static class Program
     /// </summary>
     private static void Configure()
     {
-        Composer.SetConfig(method, modern, toneAnywhere: true, restoreInvalidWords: restore);
+        Composer.SetConfig(method, modern, freeMarking: true, autoRestore: restore);
         // "Z!" means no tap could be created, whatever the enabled flag says.
         Native.Title(button, tap == 0 ? "Z!" : enabled ? "Z·V" : "Z·E");
         foreach (var item in Translations) Native.Title(item.Item, T(item.Vi, item.En));
