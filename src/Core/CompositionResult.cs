@@ -12,6 +12,6 @@ namespace ZunKey.Core
         public bool ShouldReplace { get; init; }
         public int BackspaceCount { get; init; }
         public string ReplacementText { get; init; } = string.Empty;
-        public bool SuppressOriginalKey { init { suppressOriginalKey = value; } }
+        public bool SuppressOriginalKey { get => suppressOriginalKey; init { suppressOriginalKey = value; } }
     }
 }
