@@ -7,11 +7,9 @@ namespace ZunKey.Core
         /// </summary>
         public static readonly CompositionResult PassThrough = new CompositionResult { ShouldReplace = false };
 
-        private readonly bool suppressOriginalKey;
-
         public bool ShouldReplace { get; init; }
         public int BackspaceCount { get; init; }
         public string ReplacementText { get; init; } = string.Empty;
-        public bool SuppressOriginalKey { get => suppressOriginalKey; init { suppressOriginalKey = value; } }
+        public bool SuppressOriginalKey { get; init; }
     }
 }

@@ -161,14 +161,14 @@ public class VietnameseComposer
     private CompositionResult FeedTelex(char ch)
     {
         char key = char.ToLowerInvariant(ch);
-        int previousCount = _lastCharCount;
+        int pressCount = _lastCharCount;
 
         bool isRepeatKey = key is 'a' or 'd' or 'e' or 'o' or 'u';
         bool isToneKey = TelexRule.ToneKey.ContainsKey(key);
         bool isWKey = key == 'w';
         // Four or more presses of the same repeat key are taken as literal text so long runs like
         // "aaaa" stop cycling between shapes.
-        if (isRepeatKey && previousCount >= 4)
+        if (isRepeatKey && pressCount >= 4)
         {
             _rawBuffer.Append(ch);
             _composedBuffer.Append(ch);
@@ -176,7 +176,7 @@ public class VietnameseComposer
         }
         // A third press of a tone key, or of "w", is typed as-is; "w" is spared only when the word
         // ends in "ươ", so a third "w" can still undo the horn pair.
-        if ((isToneKey && previousCount >= 3) || (isWKey && previousCount >= 3 && !RemoveAllTones(Composed).EndsWith("ươ", StringComparison.OrdinalIgnoreCase)))
+        if ((isToneKey && pressCount >= 3) || (isWKey && pressCount >= 3 && !RemoveAllTones(Composed).EndsWith("ươ", StringComparison.OrdinalIgnoreCase)))
         {
             _rawBuffer.Append(ch);
             _composedBuffer.Append(ch);
@@ -218,7 +218,7 @@ public class VietnameseComposer
 
                 // Pressing the same tone key a second time removes the tone and types the key
                 // literally, and the word is then kept from auto-restore.
-                if (previousCount == 2 && tone != ToneType.Flat && GetSyllableTone(current) == tone)
+                if (pressCount == 2 && tone != ToneType.Flat && GetSyllableTone(current) == tone)
                 {
                     _skipRestore = true;
                     string pure = RemoveAllTones(current);
@@ -242,7 +242,7 @@ public class VietnameseComposer
 
         // A second "w" right after a quick "ư" turns it back into the literal key, so "ww" gives
         // "w".
-        if (isWKey && previousCount == 2 && _quickW)
+        if (isWKey && pressCount == 2 && _quickW)
         {
             string recovered = Composed[..(Composed.Length - 1)] + _rawBuffer[_rawBuffer.Length - 1];
             _rawBuffer.Append(ch);
@@ -294,45 +294,45 @@ public class VietnameseComposer
                         // as in "thuơ"; before a final consonant both vowels take it, as in
                         // "người".
                         string replacement = quGlide || idx == word.Length - 1 ? "uơ" : "ươ";
-                        word = ReplaceEx(word, idx - 1, 2, replacement);
+                        word = ReplaceKeepingCase(word, idx - 1, 2, replacement);
                         changed = true;
                         break;
                     }
                     if (prev == 'u' && ch == 'ơ' && !quGlide)
                     {
-                        word = ReplaceEx(word, idx - 1, 2, "ươ");
+                        word = ReplaceKeepingCase(word, idx - 1, 2, "ươ");
                         changed = true;
                         break;
                     }
                     if (prev == 'ư' && ch == 'o')
                     {
-                        word = ReplaceEx(word, idx - 1, 2, "ươ");
+                        word = ReplaceKeepingCase(word, idx - 1, 2, "ươ");
                         changed = true;
                         break;
                     }
                     // Pressing "w" on "ươ" again removes both horns and types "w" literally.
                     if (prev == 'ư' && ch == 'ơ')
                     {
-                        word = ReplaceEx(word, idx - 1, 2, "uo") + modifierCh;
+                        word = ReplaceKeepingCase(word, idx - 1, 2, "uo") + modifierCh;
                         changed = true;
                         break;
                     }
                     if (prev == 'u' && ch == 'a' && !IsQuGlide(word, idx - 1))
                     {
-                        word = ReplaceEx(word, idx - 1, 2, "ưa");
+                        word = ReplaceKeepingCase(word, idx - 1, 2, "ưa");
                         changed = true;
                         break;
                     }
                     if (prev == 'u' && ch == 'u' && !IsQuGlide(word, idx - 1))
                     {
-                        word = ReplaceEx(word, idx - 1, 2, "ưu");
+                        word = ReplaceKeepingCase(word, idx - 1, 2, "ưu");
                         changed = true;
                         break;
                     }
                 }
                 if (ch == 'a')
                 {
-                    word = ReplaceEx(word, idx, 1, "ă");
+                    word = ReplaceKeepingCase(word, idx, 1, "ă");
                     changed = true;
                     break;
                 }
@@ -340,43 +340,43 @@ public class VietnameseComposer
                 // resets it to the plain vowel and adds the key as a letter.
                 if (ch == 'ă')
                 {
-                    word = ReplaceEx(word, idx, 1, "a") + modifierCh;
+                    word = ReplaceKeepingCase(word, idx, 1, "a") + modifierCh;
                     changed = true;
                     break;
                 }
                 if (ch == 'â')
                 {
-                    word = ReplaceEx(word, idx, 1, "a") + modifierCh;
+                    word = ReplaceKeepingCase(word, idx, 1, "a") + modifierCh;
                     changed = true;
                     break;
                 }
                 if (ch == 'o')
                 {
-                    word = ReplaceEx(word, idx, 1, "ơ");
+                    word = ReplaceKeepingCase(word, idx, 1, "ơ");
                     changed = true;
                     break;
                 }
                 if (ch == 'ơ')
                 {
-                    word = ReplaceEx(word, idx, 1, "o") + modifierCh;
+                    word = ReplaceKeepingCase(word, idx, 1, "o") + modifierCh;
                     changed = true;
                     break;
                 }
                 if (ch == 'ô')
                 {
-                    word = ReplaceEx(word, idx, 1, "o") + modifierCh;
+                    word = ReplaceKeepingCase(word, idx, 1, "o") + modifierCh;
                     changed = true;
                     break;
                 }
                 if (ch == 'u' && !IsQuGlide(word, idx))
                 {
-                    word = ReplaceEx(word, idx, 1, "ư");
+                    word = ReplaceKeepingCase(word, idx, 1, "ư");
                     changed = true;
                     break;
                 }
                 if (ch == 'ư')
                 {
-                    word = ReplaceEx(word, idx, 1, "u") + modifierCh;
+                    word = ReplaceKeepingCase(word, idx, 1, "u") + modifierCh;
                     changed = true;
                     break;
                 }
@@ -385,13 +385,13 @@ public class VietnameseComposer
             {
                 if (ch is 'a' or 'ă')
                 {
-                    word = ReplaceEx(word, idx, 1, "â");
+                    word = ReplaceKeepingCase(word, idx, 1, "â");
                     changed = true;
                     break;
                 }
                 if (ch == 'â')
                 {
-                    word = ReplaceEx(word, idx, 1, "a") + modifierCh;
+                    word = ReplaceKeepingCase(word, idx, 1, "a") + modifierCh;
                     changed = true;
                     break;
                 }
@@ -400,13 +400,13 @@ public class VietnameseComposer
             {
                 if (ch == 'e')
                 {
-                    word = ReplaceEx(word, idx, 1, "ê");
+                    word = ReplaceKeepingCase(word, idx, 1, "ê");
                     changed = true;
                     break;
                 }
                 if (ch == 'ê')
                 {
-                    word = ReplaceEx(word, idx, 1, "e") + modifierCh;
+                    word = ReplaceKeepingCase(word, idx, 1, "e") + modifierCh;
                     changed = true;
                     break;
                 }
@@ -415,20 +415,20 @@ public class VietnameseComposer
             {
                 if (ch is 'o' or 'ơ')
                 {
-                    word = ReplaceEx(word, idx, 1, "ô");
+                    word = ReplaceKeepingCase(word, idx, 1, "ô");
                     changed = true;
                     break;
                 }
                 if (ch == 'ô')
                 {
-                    word = ReplaceEx(word, idx, 1, "o") + modifierCh;
+                    word = ReplaceKeepingCase(word, idx, 1, "o") + modifierCh;
                     changed = true;
                     break;
                 }
             }
             else if (mod == 'd' && ch is 'd' or 'đ')
             {
-                word = ch == 'd' ? ReplaceEx(word, idx, 1, "đ") : ReplaceEx(word, idx, 1, "d") + modifierCh;
+                word = ch == 'd' ? ReplaceKeepingCase(word, idx, 1, "đ") : ReplaceKeepingCase(word, idx, 1, "d") + modifierCh;
                 changed = true;
                 break;
             }
@@ -474,7 +474,7 @@ public class VietnameseComposer
             char next = char.ToLowerInvariant(plain[i + 2]);
             if (!IsQuGlide(plain, i) && (pair == "uơ" || pair == "ưo") && "icmnptu".Contains(next))
             {
-                plain = ReplaceEx(plain, i, 2, "ươ");
+                plain = ReplaceKeepingCase(plain, i, 2, "ươ");
             }
         }
         string rebalanced = ApplyTone(plain, GetSyllableTone(candidate));
@@ -535,18 +535,18 @@ public class VietnameseComposer
 
         for (int idx = plain.Length - 1; idx >= 0; idx--)
         {
-            char ch2 = char.ToLowerInvariant(plain[idx]);
+            char letter = char.ToLowerInvariant(plain[idx]);
             if (hornKey && idx > 0)
             {
                 var pair = plain.Substring(idx - 1, 2).ToLowerInvariant();
                 bool quGlide = IsQuGlide(plain, idx - 1);
                 if (pair is "uo" or "uô")
                 {
-                    return ReplaceComposition(ApplyTone(ReplaceEx(plain, idx - 1, 2, quGlide || idx == plain.Length - 1 ? "uơ" : "ươ"), GetSyllableTone(current)));
+                    return ReplaceComposition(ApplyTone(ReplaceKeepingCase(plain, idx - 1, 2, quGlide || idx == plain.Length - 1 ? "uơ" : "ươ"), GetSyllableTone(current)));
                 }
                 if (!quGlide && pair is "uơ" or "ưo")
                 {
-                    return ReplaceComposition(ApplyTone(ReplaceEx(plain, idx - 1, 2, "ươ"), GetSyllableTone(current)));
+                    return ReplaceComposition(ApplyTone(ReplaceKeepingCase(plain, idx - 1, 2, "ươ"), GetSyllableTone(current)));
                 }
                 // A second horn press on "ươ" is swallowed; a third undoes both horns and types
                 // the key.
@@ -556,7 +556,7 @@ public class VietnameseComposer
                 }
                 if (!quGlide && pair == "ươ" && _lastCharCount == 3)
                 {
-                    string unhorned = ReplaceEx(plain, idx - 1, 2, "uo");
+                    string unhorned = ReplaceKeepingCase(plain, idx - 1, 2, "uo");
                     return EscapeComposition(ApplyTone(unhorned, GetSyllableTone(current)) + ch);
                 }
             }
@@ -570,14 +570,14 @@ public class VietnameseComposer
                 }
                 // Pressing the shape key again on an already shaped vowel undoes it and types the
                 // key literally.
-                if (ch2 == mapping.Value[0] && _lastCharCount == threshold)
+                if (letter == mapping.Value[0] && _lastCharCount == threshold)
                 {
-                    string unmapped = ReplaceEx(plain, idx, 1, mapping.Key[0].ToString());
+                    string unmapped = ReplaceKeepingCase(plain, idx, 1, mapping.Key[0].ToString());
                     return EscapeComposition(ApplyTone(unmapped, GetSyllableTone(current)) + ch);
                 }
-                if (ch2 == mapping.Key[0] && (ch2 != 'u' || !IsQuGlide(plain, idx)))
+                if (letter == mapping.Key[0] && (letter != 'u' || !IsQuGlide(plain, idx)))
                 {
-                    return ReplaceComposition(ApplyTone(ReplaceEx(plain, idx, 1, mapping.Value), GetSyllableTone(current)));
+                    return ReplaceComposition(ApplyTone(ReplaceKeepingCase(plain, idx, 1, mapping.Value), GetSyllableTone(current)));
                 }
             }
             // Without free marking only the last letter may be shaped.
@@ -677,7 +677,7 @@ public class VietnameseComposer
     /// Case is copied from the replaced letters; extra characters follow the case of the last
     /// replaced letter, so "UO" to "ươ" plus "w" stays upper.
     /// </summary>
-    private static string ReplaceEx(string original, int index, int length, string replacement)
+    private static string ReplaceKeepingCase(string original, int index, int length, string replacement)
     {
         string originalPart = original.Substring(index, length);
         char[] c = replacement.ToCharArray();
@@ -695,8 +695,7 @@ public class VietnameseComposer
                 c[i] = char.ToUpperInvariant(c[i]);
             }
         }
-        string newPart = new string(c);
-        return original[..index] + newPart + original[(index + length)..];
+        return original[..index] + new string(c) + original[(index + length)..];
     }
 
     private static ToneType GetToneType(char c)
@@ -832,11 +831,10 @@ public class VietnameseComposer
             firstVowel++;
         }
 
-        int ending = lastVowel;
         int specialVowel = -1;
         // The nucleus vowel with a mark takes the tone; "ơ" or "ê" stops the scan, so "ươ" puts it
         // on "ơ" and "uyê" puts it on "ê".
-        for (int i = firstVowel; i <= ending; i++)
+        for (int i = firstVowel; i <= lastVowel; i++)
         {
             if (IsSpecialVowel(w[i]))
             {
@@ -853,7 +851,7 @@ public class VietnameseComposer
         }
 
         // In a three-vowel nucleus the middle vowel takes the tone, so "oai" marks "a".
-        if (ending - firstVowel >= 2)
+        if (lastVowel - firstVowel >= 2)
         {
             return firstVowel + 1;
         }
@@ -862,11 +860,11 @@ public class VietnameseComposer
         // in "toán".
         if (lastVowel < w.Length - 1)
         {
-            return ending;
+            return lastVowel;
         }
 
         char first = char.ToLowerInvariant(w[firstVowel]);
-        char last = char.ToLowerInvariant(w[ending]);
+        char last = char.ToLowerInvariant(w[lastVowel]);
         char beforeFirst = firstVowel > 0 ? char.ToLowerInvariant(w[firstVowel - 1]) : '\0';
         if ((first == 'i' && beforeFirst == 'g') || (first == 'u' && beforeFirst == 'q'))
         {
