@@ -154,12 +154,12 @@ static class Program
     {
         try
         {
-            string[] v = File.ReadAllLines(ConfigPath);
+            string[] lines = File.ReadAllLines(ConfigPath);
             // The first four values are applied only if all parse and the method is 1 to 3;
             // otherwise the defaults remain. A missing or short file keeps the defaults.
-            if (v.Length >= 4 && int.TryParse(v[0], out int value) && value is >= 1 and <= 3 && bool.TryParse(v[1], out bool on) && bool.TryParse(v[2], out bool mod) && bool.TryParse(v[3], out bool rest)) { method = (InputMethod)value; enabled = on; modern = mod; restore = rest; }
+            if (lines.Length >= 4 && int.TryParse(lines[0], out int value) && value is >= 1 and <= 3 && bool.TryParse(lines[1], out bool on) && bool.TryParse(lines[2], out bool mod) && bool.TryParse(lines[3], out bool rest)) { method = (InputMethod)value; enabled = on; modern = mod; restore = rest; }
             // Anything but "en" on the fifth line, including no fifth line, selects Vietnamese.
-            english = v.Length >= 5 && v[4] == "en";
+            english = lines.Length >= 5 && lines[4] == "en";
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
     }
@@ -249,8 +249,7 @@ static class Program
             // Telex uses these brackets as shortcut letter keys, so they are not word boundaries.
             bool telexKey = method == InputMethod.Telex && "[]{}".Contains(ch);
             if (boundary && !viqrKey && !telexKey) return Commit(proxy, evt);
-            var result = Composer.Feed(ch);
-            if (Apply(proxy, result)) return 0;
+            if (Apply(proxy, Composer.Feed(ch))) return 0;
             // A boundary character the composer did not rewrite still ends the word.
             if (boundary) Composer.Reset();
             return evt;
@@ -268,8 +267,7 @@ static class Program
     /// </summary>
     private static nint Commit(nint proxy, nint original)
     {
-        var result = Composer.Commit();
-        if (!Apply(proxy, result)) return original;
+        if (!Apply(proxy, Composer.Commit())) return original;
         nint delivered = Native.CGEventCreateCopy(original);
         if (delivered == 0) return original;
         Native.CGEventSetIntegerValueField(delivered, 42, 99322432275801L);
@@ -288,8 +286,7 @@ static class Program
         try
         {
             for (int i = 0; i < result.BackspaceCount; i++) { Key(51, true, null); Key(51, false, null); }
-            string text = result.ReplacementText;
-            foreach (char ch in text) { Key(0, true, ch.ToString()); Key(0, false, ch.ToString()); }
+            foreach (char ch in result.ReplacementText) { Key(0, true, ch.ToString()); Key(0, false, ch.ToString()); }
             foreach (nint evt in events) Native.CGEventTapPostEvent(proxy, evt);
             return true;
         }
@@ -311,17 +308,17 @@ static class SelfTest
 {
     public static int Run(string? referencePath = null)
     {
-        var cases = new[]{
-            (ZunKey.Core.InputMethod.Telex,"tieengs","tiếng"),(ZunKey.Core.InputMethod.Telex,"Vieetj","Việt"),(ZunKey.Core.InputMethod.Telex,"quow","quơ"),
-            (ZunKey.Core.InputMethod.Telex,"dduwowngf","đường"),(ZunKey.Core.InputMethod.VNI,"Vie6t5","Việt"),(ZunKey.Core.InputMethod.VNI,"duong9772","đường"),
-            (ZunKey.Core.InputMethod.VIQR,"Vie^.t","Việt")};
+        var cases = new (InputMethod Method, string Keys, string Expected)[]{
+            (InputMethod.Telex,"tieengs","tiếng"),(InputMethod.Telex,"Vieetj","Việt"),(InputMethod.Telex,"quow","quơ"),
+            (InputMethod.Telex,"dduwowngf","đường"),(InputMethod.VNI,"Vie6t5","Việt"),(InputMethod.VNI,"duong9772","đường"),
+            (InputMethod.VIQR,"Vie^.t","Việt")};
         foreach (var tc in cases)
         {
-             var composer = new ZunKey.Core.VietnameseComposer(); string observed = ""; composer.SetConfig(tc.Item1, false, true, true);
+            var composer = new VietnameseComposer(); string observed = ""; composer.SetConfig(tc.Method, false, true, true);
             // Replays the backspace-and-replace protocol as the tap would, and checks after each
             // key that the screen text matches the composer's own buffer.
-            foreach (char key in tc.Item2) { var result = composer.Feed(key); observed = result.ShouldReplace ? observed[..^result.BackspaceCount] + result.ReplacementText : observed + key; if (observed != composer.Composed) throw new Exception("Protocol: " + tc.Item2); }
-            if (observed != tc.Item3) throw new Exception($"{tc.Item2}: {observed} != {tc.Item3}");
+            foreach (char key in tc.Keys) { var result = composer.Feed(key); observed = result.ShouldReplace ? observed[..^result.BackspaceCount] + result.ReplacementText : observed + key; if (observed != composer.Composed) throw new Exception("Protocol: " + tc.Keys); }
+            if (observed != tc.Expected) throw new Exception($"{tc.Keys}: {observed} != {tc.Expected}");
         }
         Console.WriteLine($"PASS: {cases.Length} shared-composer smoke cases. Native macOS event tap not exercised.");
         if (referencePath != null)
@@ -343,9 +340,9 @@ static class SelfTest
                 {
                     string input = match.Groups[1].Value, expected = match.Groups[2].Value;
                     if (uppercase) { input = input.ToUpperInvariant(); expected = expected.ToUpperInvariant(); }
-                    var composer = new ZunKey.Core.VietnameseComposer();
+                    var composer = new VietnameseComposer();
                     // Unlike the smoke cases, invalid-word restoring is off here.
-                    composer.SetConfig(ZunKey.Core.InputMethod.Telex, false, true, false);
+                    composer.SetConfig(InputMethod.Telex, false, true, false);
                     string observed = "";
                     foreach (char key in input)
                     {
